@@ -162,11 +162,11 @@ namespace track.stubs
                 return "codigo_entidade and num_funcionario name no employee";
             if (string.IsNullOrEmpty(Value(codeField)))
                 return $"{codeField} is missing";
-            foreach (string field in dateFields.Where(f => !IsExact(Value(f), "yyyy-MM-dd")))
-                return $"{field} is not yyyy-MM-dd";
-            foreach (string field in new[] { "hora_inicio", "hora_fim" }.Where(f => !string.IsNullOrEmpty(Value(f)) && !IsExact(Value(f), "HH:mm")))
-                return $"{field} is not HH:mm";
-            return null;
+            string badDate = dateFields.FirstOrDefault(f => !IsExact(Value(f), "yyyy-MM-dd"));
+            if (badDate != null)
+                return $"{badDate} is not yyyy-MM-dd";
+            string badTime = new[] { "hora_inicio", "hora_fim" }.FirstOrDefault(f => !string.IsNullOrEmpty(Value(f)) && !IsExact(Value(f), "HH:mm"));
+            return badTime == null ? null : $"{badTime} is not HH:mm";
         }
 
         private static bool IsExact(string text, string format)
