@@ -258,7 +258,7 @@ namespace track.infrastructure.integration
 
         /// <summary>
         /// Fixed 28-character record, e.g. terminal "12", 2024-03-05 08:30:00, company "7",
-        /// employee "45" gives "0012"+"30"+"20240305083000"+"7000"+"0045".
+        /// employee "45" gives "0012"+"30"+"20240305083000"+"0007"+"0045".
         /// </summary>
         private string FormatMovement(MovementUMan move)
         {
@@ -266,12 +266,12 @@ namespace track.infrastructure.integration
             // timestamp: aaaammddHHmmss
             string timestampStr = move.Timestamp.ToString("yyyyMMddHHmmss");
 
-            // PadLeft/PadRight never truncate, so values longer than four characters lengthen the
+            // PadLeft never truncates, so values longer than four characters lengthen the
             // record and shift later fields.
             return move.TerminalId.PadLeft(4, '0')
                     + "30"
                     + timestampStr
-                    + move.EmployeeCompany.PadRight(4, '0')
+                    + move.EmployeeCompany.PadLeft(4, '0')
                     + move.EmployeeId.PadLeft(4, '0');
         }
 

@@ -120,15 +120,15 @@ namespace track.tests
 
             Assert.Equal(new[]
             {
-                ("007", "0012302024030508300070000045"),
-                ("007", "0003302024030517300070000001"),
-                ("008", "0012302024030517300080000004")
+                ("007", "0012302024030508300000070045"),
+                ("007", "0003302024030517300000070001"),
+                ("008", "0012302024030517300000080004")
             }, Stubs.Movements);
             var files = Directory.GetFiles(logDirectory).Select(Path.GetFileName).OrderBy(f => f).ToList();
             Assert.Equal(2, files.Count);
             Assert.StartsWith("uman_007_", files[0]);
             Assert.StartsWith("uman_008_", files[1]);
-            Assert.Contains("<item>0012302024030517300080000004</item>", File.ReadAllText(Path.Combine(logDirectory, files[1])));
+            Assert.Contains("<item>0012302024030517300000080004</item>", File.ReadAllText(Path.Combine(logDirectory, files[1])));
         }
 
         [Fact]
