@@ -117,7 +117,7 @@ namespace track.infrastructure.integration
             xmlDoc.XmlResolver = null;
             xmlDoc.LoadXml(responseContent);
 
-            var nsmgr = new XmlNamespaceManager(xmlDoc.NameTable     );
+            var nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
             nsmgr.AddNamespace("soapenv", "http://schemas.xmlsoap.org/soap/envelope/");
             nsmgr.AddNamespace("ns", "http://services.web.umanwork.com/");
 
