@@ -217,7 +217,7 @@ namespace track.infrastructure.integration
                 var content = new StringContent(xml, Encoding.UTF8, "text/xml");
 
                 // --------------------------------------------------
-                // LOG DO XML GERADO (AQUI)
+                // LOG DO XML GERADO
                 // --------------------------------------------------
                 string logDirectory = Path.Combine(
                     AppDomain.CurrentDomain.BaseDirectory,
