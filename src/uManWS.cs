@@ -211,8 +211,8 @@ namespace track.infrastructure.integration
                 // Formata cada movimento no padrão uMan
                 var streams = group.Select(move => FormatMovement(move)).ToList();
 
-                // The company token in the envelope is the padded code, while each stream embeds
-                // the unpadded value.
+                // The company token in the envelope is padded to three digits, while each stream
+                // pads the company code to four.
                 string xml = BuildMovementsEnvelope(streams, companyCode);
                 var content = new StringContent(xml, Encoding.UTF8, "text/xml");
 
